@@ -3,7 +3,7 @@ using NeoTree.Core.Scanning;
 namespace NeoTree.Core.Treemap;
 
 /// <summary>Eine Rechteckfläche.</summary>
-public readonly record struct RectD(double X, double Y, double Width, double Height)
+public record struct RectD(double X, double Y, double Width, double Height)
 {
     public double Area => Width * Height;
     /// <summary>
@@ -20,6 +20,7 @@ public readonly record struct RectD(double X, double Y, double Width, double Hei
 /// <summary>Ein Element im Layout: Ordner (Blatt oder in den Ansichtsgrenzen geschlossener Block) oder Datei.</summary>
 public sealed record TreemapItem(RectD Rect, DirNode Dir, FileEntry? File, int Depth)
 {
+    public bool IsFile => File is not null;
     public long Size => File?.Size ?? Dir.Size;
     public string Name => File?.Name ?? Dir.Name;
     public FileCategory Category => File is { } f ? FileCategories.Of(f.Extension) : FileCategory.Sonstige;
