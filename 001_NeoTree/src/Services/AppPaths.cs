@@ -76,7 +76,7 @@ public sealed class AppSettings
     /// <summary>Zugewiesene statt belegter Platz – die Wahl bleibt über den Programmstart hinaus.</summary>
     public bool ShowAllocated { get; set; }
 
-    static string FilePath => Path.Combine(AppPaths.Root, "settings.json");
+    static string FilePath => AppPaths.SettingsFile;
 
     /// Liest die Einstellungen; fehlt die Datei oder ist sie unlesbar, gelten die Standardwerte.
     public static AppSettings Load()

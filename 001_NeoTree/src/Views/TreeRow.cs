@@ -46,6 +46,7 @@ public sealed partial class TreeRow : INotifyPropertyChanged
     /// row.
     /// </summary>
     public bool IsMore => MoreCount > 0;
+    public bool IsFile => File is not null;
     public bool IsFolder => !IsFile && !IsMore;
     public bool HasChildren => IsFolder && (Dir!.Children.Count > 0 || Dir.Files.Length > 0);
     /// <summary>
