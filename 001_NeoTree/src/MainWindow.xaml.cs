@@ -881,8 +881,9 @@ public partial class MainWindow : Window
             RemoveRows(r => r.Dir == folder || IsInside(r.Dir, folder));
 
             // && binds tighter than ||, so this reads "focus lies below the deleted folder, or is
-            // that folder". IsInside alone excludes the node itself.
-            if (_focus is not null && IsInside(_focus, folder) || _focus == folder)
+            // that folder, or its parent". IsInside alone excludes the node itself. A focused parent
+            // is cleared too, since SetFocus would otherwise return early and keep the old totals.
+            if (_focus is not null && IsInside(_focus, folder) || _focus == folder || _focus == parent)
             {
                 _focus = null;
             }
