@@ -64,6 +64,11 @@ public sealed class ScanningTests : TempTree
         Assert.True(result.Root.AccessDenied);
         Assert.Equal(1, result.DeniedFolders);
         Assert.Equal(0, result.Root.Size);
+
+        // A rescan on the same scanner counts from zero again.
+        var scanner = new Scanner();
+        scanner.Scan(Path.Combine(Root, "missing"));
+        Assert.Equal(1, scanner.Scan(Path.Combine(Root, "missing")).DeniedFolders);
     }
 
     [Fact]

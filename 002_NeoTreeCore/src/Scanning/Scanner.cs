@@ -42,6 +42,8 @@ public sealed class Scanner
         // Start the counter at one for the root. A folder's children are counted before its own
         // decrement, so zero means every folder has been read.
         _pending = 1;
+        // A rescan on the same instance starts its counts at zero.
+        _files = _folders = _bytes = _denied = 0;
         work.Push((root, rootFull));
 
         // Used only to wake idle workers. Waits time out, so a missed release just delays a worker
