@@ -53,7 +53,7 @@ public sealed class TreemapView : FrameworkElement
     List<TreemapItem> _items = [];
     TreemapItem? _hover;
     Size _laidOutFor;
-    readonly ToolTip _tip = new() { Placement = System.Windows.Controls.Primitives.PlacementMode.Mouse };
+    readonly ToolTip _tip = new() { Placement = System.Windows.Controls.Primitives.PlacementMode.Relative };
 
     public event Action<DirNode>? FolderSelected;
     public event Action<DirNode>? FolderOpened;
