@@ -59,12 +59,13 @@ public static class UpdateCheck
         DateTimeOffset? built = DateTimeOffset.TryParse(Str(p, "built_at"), out var b) ? b : null;
         string label = Str(p, "version_label");                 // "1.1.0 (e6b790d, neue Icons)"
         if (label.Length == 0) label = version;
-        // Bei gleicher Programmversion den Commit ins Label aufnehmen, da der Vergleich über ihn lief.
+        // Bei gleicher Programmversion den Commit ins Label aufnehmen, da der Vergleich über ihn lief;
+        // bei gleichem Quellstand (nur ein anderer Build-Lauf) bleibt das Label aus dem Manifest.
         if (cmp == 0 && commit.Length >= 7)
         {
             var c = SourceCommit(commit);
             label = c is not null && c.Length >= 7 && string.Equals(c, SourceCommit(localCommit), StringComparison.OrdinalIgnoreCase)
-                ? $"{version} ({commit[..7]}, neue Icons)" : $"{version} ({commit[..7]})";
+                ? label : $"{version} ({commit[..7]})";
         }
         return new UpdateOffer(version, commit, label, archive, sha256, size, built);
     }
