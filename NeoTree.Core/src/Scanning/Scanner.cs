@@ -154,7 +154,7 @@ public sealed class Scanner
                 }
             }
         }
-        catch (Exception rs) when (rs is UnauthorizedAccessException or IOException or System.Security.SecurityException)
+        catch (Exception ex) when (ex is UnauthorizedAccessException or IOException or System.Security.SecurityException)
         {
             // Entries read before the failure are kept, and sub-folders already pushed are still
             // walked.
