@@ -196,8 +196,7 @@ public partial class MainWindow : Window
                 Margin = new Thickness(0, 0, 0, 4),
                 ToolTip = path,
             };
-            string captured = path;
-            button.Click += (_, _) => _ = ScanAsync(captured);
+            button.Click += (_, _) => _ = ScanAsync(path);
             RecentList.Children.Add(button);
         }
 
@@ -352,7 +351,7 @@ public partial class MainWindow : Window
               $"({Format.Count((long)(result.Root.FileCount / Math.Max(0.01, result.Elapsed.TotalSeconds)))} Dateien/s){suffix}{denied}", 12);
     }
 
-    [System.Runtime.InteropServices.DllImport("kernel32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode, SetLastError = true)]
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
     private static extern bool GetDiskFreeSpace(string root, out uint sectorsPerCluster, out uint bytesPerSector, out uint freeClusters, out uint totalClusters);
 
     /// <summary>
@@ -559,7 +558,7 @@ public partial class MainWindow : Window
         {
             // File rows focus their containing folder, so the map and side views always show a
             // folder.
-            SetFocus(row.IsFolder ? row.Dir : row.Dir, selectInTree: false);
+            SetFocus(row.Dir, selectInTree: false);
         }
 
         UpdateButtons();
@@ -852,7 +851,7 @@ public partial class MainWindow : Window
         // rather than null. The dialog then shows 0.
         long size = folder?.Size ?? parentOfFile?.Files.FirstOrDefault(f => f.Name == fileName).Size ?? 0;
 
-        if (MessageDialog.Show(this, "In den Papierkorb", $"„{System.IO.Path.GetFileName(path)}“ ({Format.Size(size)}) in den Papierkorb verschieben?\n\n{path}", MessageBoxButton.YesNo, DialogIcon.Warning) != MessageBoxResult.Yes)
+        if (MessageDialog.Show(this, "In den Papierkorb", $"„{Path.GetFileName(path)}“ ({Format.Size(size)}) in den Papierkorb verschieben?\n\n{path}", MessageBoxButton.YesNo, DialogIcon.Warning) != MessageBoxResult.Yes)
         {
             return;
         }
@@ -1014,7 +1013,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        string dirPath = System.IO.Path.GetDirectoryName(row.Path)!;
+        string dirPath = Path.GetDirectoryName(row.Path)!;
         // Windows paths are case-insensitive, so match that way. If no folder is found, nothing is
         // deleted.
         DirNode? dir = _result.Root.Descendants().FirstOrDefault(d => string.Equals(d.FullPath, dirPath, StringComparison.OrdinalIgnoreCase));
@@ -1037,7 +1036,7 @@ public partial class MainWindow : Window
 
         // For a root, the trailing backslash and colon are removed, e.g. "C:\" becomes "C". Split
         // and Concat then strip any characters not allowed in file names.
-        string name = string.Concat((dir.Parent is null ? dir.FullPath.TrimEnd('\\', ':') : dir.Name).Split(System.IO.Path.GetInvalidFileNameChars()));
+        string name = string.Concat((dir.Parent is null ? dir.FullPath.TrimEnd('\\', ':') : dir.Name).Split(Path.GetInvalidFileNameChars()));
         SaveFileDialog dialog = new()
         {
             Filter = "CSV (Semikolon)|*.csv",

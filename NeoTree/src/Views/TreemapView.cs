@@ -154,18 +154,18 @@ public sealed class TreemapView : FrameworkElement
 
             // Ordner als Behälter: ein Feld mit Rahmen, dessen Füllung mit der
             // Verschachtelung kräftiger wird.
-            double t2 = Math.Clamp(0.06 + t.Depth * 0.025, 0, 0.30);
-            var fill = new SolidColorBrush(Color.FromArgb((byte)(255 * t2), 124, 77, 255));
+            double alpha = Math.Clamp(0.06 + t.Depth * 0.025, 0, 0.30);
+            var fill = new SolidColorBrush(Color.FromArgb((byte)(255 * alpha), 124, 77, 255));
             dc.DrawRectangle(fill, boxPen, r);
 
             // Name und Größe des Ordners in die obere Leiste
             if (r.Width > 60 && r.Height > 34 && t.Depth > 0)
             {
                 var label = new FormattedText(
-                    t.Name + "  ·  " + Format.Size(t.Size), System.Globalization.CultureInfo.CurrentCulture,
+                    t.Name + "  ·  " + Format.Size(t.Size), CultureInfo.CurrentCulture,
                     FlowDirection.LeftToRight, labelType, 10.5, text, dpi)
                 {
-                    MaxTextWidth = System.Math.Max(1, r.Width - 8),
+                    MaxTextWidth = Math.Max(1, r.Width - 8),
                     MaxLineCount = 1,
                     Trimming = TextTrimming.CharacterEllipsis,
                 };
